@@ -96,21 +96,20 @@ namespace CopyRSM
         }
 
         /// <summary>
-        /// Lists pools for both hosts. A session that opened with an error is not null, so it is
-        /// still queried here.
+        /// Lists pools for both hosts; a host whose session is not open is listed as invalid.
         /// </summary>
         public string[] showPools()
         {
             List<string> results = new List<string>();
 
             results.Add("Source");
-            if (m_src != null)
+            if (m_src != null && m_src.IsSessionValid)
                 results.AddRange(outputPoolInfo(m_src));
             else
                 results.Add("<invalid>");
 
             results.Add("Destination");
-            if (m_dest != null)
+            if (m_dest != null && m_dest.IsSessionValid)
                 results.AddRange(outputPoolInfo(m_dest));
             else
                 results.Add("<invalid>");
@@ -132,8 +131,8 @@ namespace CopyRSM
         }
 
         /// <summary>
-        /// Walks the pool tree depth first, recursing only into pools that report sub-pools. A
-        /// failed query leaves mediaPoolInfo null, so the loop that follows would throw.
+        /// Walks the pool tree depth first, recursing only into pools that report sub-pools. Only
+        /// open sessions are walked.
         /// </summary>
         private string[] outputPoolInfo(RsmApi rsm, Guid container, string parentPath)
         {
