@@ -77,13 +77,13 @@ namespace DuplicateRSMTests
         /// Archive holds Tape A1 not partitioned; Offsite stands on a media type of another device
         /// type.
         /// </summary>
-        public static Catalog Destination(string host)
+        public static string Destination(string host)
         {
             Catalog c = new Catalog(host);
             c.lines.Add("type|" + Dvd + "|DVD|60|51");
             c.Medium(c.Pool("none", "Archive", 1000, Lto), "Tape A1", NotPartitioned, "0201", Guid.NewGuid().ToString());
             c.Pool("none", "Offsite", 1000, Dvd);
-            return c;
+            return c.Write();
         }
 
         public static string Read(string host)

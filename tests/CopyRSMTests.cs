@@ -1,4 +1,3 @@
-using System;
 using Xunit;
 
 namespace DuplicateRSMTests
@@ -12,7 +11,7 @@ namespace DuplicateRSMTests
         public void ShowPoolsListsBothPoolTreesAndVerboseAddsTypesAndCounts()
         {
             string source = Catalog.Source("show-src");
-            string destination = Catalog.Destination("show-dst").Write();
+            string destination = Catalog.Destination("show-dst");
             CopyRSM.CopyRSM copy = new CopyRSM.CopyRSM(source, destination);
             string[] expected = ["Source", .. SourcePools, "Destination", " pool =  \\/Archive, ", " pool =  \\/Offsite, "];
             Assert.Equal(expected, copy.showPools());
@@ -36,7 +35,7 @@ namespace DuplicateRSMTests
         public void CopyAppliesThePoolAndPartitionRules()
         {
             string source = Catalog.Source("rules-src");
-            string destination = Catalog.Destination("rules-dst").Write();
+            string destination = Catalog.Destination("rules-dst");
             string[] status = new CopyRSM.CopyRSM(source, destination).copyMediaPools();
 
             Assert.Contains("Incompatible src-dest pools, pool = Offsite, check & fix pool and media type, skipped", status);

@@ -41,7 +41,7 @@ namespace DuplicateRSMTests
         public void CopiesBackupPoolsAndMediaAndFindsThemOnTheNextRun()
         {
             string source = Catalog.Source("copy-src");
-            string destination = Catalog.Destination("copy-dst").Write();
+            string destination = Catalog.Destination("copy-dst");
 
             string output = Run(source, destination);
             Assert.Contains("*** Copy from copy-src to copy-dst", output);
