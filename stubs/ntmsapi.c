@@ -1,13 +1,15 @@
 /*
- * Stand-in for the Windows Removable Storage API (NtmsApi.dll) and for Kernel32's GetLastError, so
- * that DuplicateRSM runs where no RSM service drives a tape library. It is not RSM: each host is one
- * plain-text catalog, the file $NTMS_HOSTS/<host>, one object a line, its fields split by '|':
+ * Stand-in for the Windows Removable Storage API (NtmsApi.dll), so that DuplicateRSM runs where no
+ * RSM service drives a tape library. It is not RSM: each host is one plain-text catalog, the file
+ * $NTMS_HOSTS/<host>, one object a line, its fields split by '|':
  *   type|GUID|name|MediaType|DeviceType
  *   pool|GUID|parent pool or none|name|description|PoolType|media type or none
  *   medium|GUID|pool|name|media type or none
  *   partition|GUID|medium|name|state|logical medium or none|OMID label id in hex|label type|label info
- * Every call reads the catalog again, and every change is written back to it at once.
+ * Every call reads the catalog again, and every change is written back to it at once. A failed
+ * OpenNtmsSession leaves its error in errno, where the runtime captures a call's last error here.
  */
+#include <errno.h>
 #include <limits.h>
 #include <pthread.h>
 #include <stdint.h>
@@ -77,7 +79,6 @@ static const struct { const char *tag; int kind; const char *fields; } kinds[] =
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static char **hosts;
 static intptr_t hostCount;
-static __thread int lastError;
 
 static const GUID none;
 
@@ -278,18 +279,13 @@ static int count(CATALOG *c, int kind, const GUID *parent)
     return n;
 }
 
-int GetLastError(void)
-{
-    return lastError;
-}
-
 intptr_t OpenNtmsSession(const uint16_t *server, const uint16_t *application, int options)
 {
     char host[256];
     CATALOG c;
     fromUtf16(host, sizeof host, server, INT_MAX);
     if (load(host, &c) != 0) {
-        lastError = RPC_S_SERVER_UNAVAILABLE;
+        errno = RPC_S_SERVER_UNAVAILABLE;
         return -1;
     }
     free(c.o);

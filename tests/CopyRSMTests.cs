@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Xunit;
 
 namespace DuplicateRSMTests
@@ -23,12 +25,16 @@ namespace DuplicateRSMTests
         }
 
         [Fact]
-        public void ShowPoolsListsAHostThatCannotBeOpenedAsInvalid()
+        public void ShowPoolsListsAHostThatCannotBeOpenedOrReadAsInvalid()
         {
             string source = Catalog.Source("invalid-src");
             string[] expected = ["Source", .. SourcePools, "Destination", "<invalid>"];
             Assert.Equal(expected, new CopyRSM.CopyRSM(source, "no-such-host").showPools());
             Assert.Equal(new[] { "Source", "<invalid>", "Destination", "<invalid>" }, new CopyRSM.CopyRSM("no-such-host", source).showPools());
+
+            CopyRSM.CopyRSM copy = new CopyRSM.CopyRSM(source, new Catalog("unread-dst").Write());
+            File.Delete(Path.Combine(Environment.GetEnvironmentVariable("NTMS_HOSTS"), "unread-dst"));
+            Assert.Equal(expected, copy.showPools());
         }
 
         [Fact]

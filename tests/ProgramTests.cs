@@ -100,7 +100,7 @@ namespace DuplicateRSMTests
             string source = Catalog.Source("missing-src");
             string destination = new Catalog("missing-dst").Write();
             string output = Run("missing-host", source, destination);
-            Assert.Contains("Failed to open NTMS session, host = missing-host, WinError = ", output);
+            Assert.Contains("Failed to open NTMS session, host = missing-host, WinError = 1722", output);
             Assert.Equal(Catalog.Full.ToString(), Catalog.State(destination, "0101"));
         }
     }

@@ -132,12 +132,13 @@ namespace CopyRSM
 
         /// <summary>
         /// Walks the pool tree depth first, recursing only into pools that report sub-pools. Only
-        /// open sessions are walked.
+        /// open sessions are walked; a level whose pools can't be read is listed as invalid.
         /// </summary>
         private string[] outputPoolInfo(RsmApi rsm, Guid container, string parentPath)
         {
             MediaPoolInfo[] mediaPoolInfo;
-            rsm.GetMediaPoolInformation(container, out mediaPoolInfo);
+            if (rsm.GetMediaPoolInformation(container, out mediaPoolInfo) != RsmApi.NO_ERROR)
+                return new string[] { "<invalid>" };
 
             List<string> results = new List<string>();
             foreach (MediaPoolInfo mpi in mediaPoolInfo)

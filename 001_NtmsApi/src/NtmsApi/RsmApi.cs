@@ -97,14 +97,6 @@ namespace NtmsApi
         #region DLL Wrappers
 
         /// <summary>
-        /// Read right after OpenNtmsSession fails, because that call reports failure through the
-        /// handle and not through a return code.
-        /// </summary>
-        [DllImport("Kernel32.dll", SetLastError = false)]
-        private static extern int GetLastError();
-
-
-        /// <summary>
         /// This function establishes a connection with Removable Storage (RSM)
         /// on the given computer system. 
         /// After a successful completion of this function call, it returns a
@@ -113,6 +105,8 @@ namespace NtmsApi
         /// This session handle needs to be passed to all subsequent function
         /// calls, and needs to be closed once the session with the RSM is e
         /// xpicitly closed or when the application is unloaded.
+        /// It reports failure through the handle and not through a return code, so the error is
+        /// the one the runtime captured right after the call.
         /// </summary>
         [DllImport("NtmsApi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         static private extern SessionHandle OpenNtmsSession(string server, string application, int dwOptions);
@@ -169,13 +163,15 @@ namespace NtmsApi
                 {
                     this.m_server = server;
                     this.m_application = application;
+                    m_lastError = RsmApi.NO_ERROR;
+                    m_lastErrorText = null;
                 }
                 else
                 {
                     // A failed open may hand back INVALID_HANDLE_VALUE, so the handle is zeroed
                     // here; reset and IsSessionValid then both treat the session as absent.
                     m_sessionHandle = IntPtr.Zero;
-                    m_lastError = GetLastError();
+                    m_lastError = Marshal.GetLastWin32Error();
                     m_lastErrorText = "Failed to open NTMS session, host = " + server + ", WinError = " + this.LastError.ToString();
                 }
             } while (--retryCount > 0 && RsmApi.ERROR_NOT_READY == this.LastError);
@@ -187,13 +183,14 @@ namespace NtmsApi
         }
 
         /// <summary>
-        /// Closes the session only when a handle is held. The handle field itself is not cleared
-        /// here.
+        /// Closes the session only when a handle is held, and clears the handle so that it is
+        /// closed once.
         /// </summary>
         private void reset()
         {
             if (m_sessionHandle != IntPtr.Zero)
                 NtmsApi.RsmApi.CloseNtmsSession(m_sessionHandle);
+            m_sessionHandle = IntPtr.Zero;
 
             m_server = null;
             m_application = null;
