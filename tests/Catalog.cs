@@ -27,7 +27,7 @@ namespace DuplicateRSMTests
             lines.Add("type|" + Lto + "|LTO|51|31");
         }
 
-        private static string PathOf(string host)
+        public static string PathOf(string host)
         {
             return Path.Combine(Environment.GetEnvironmentVariable("NTMS_HOSTS"), host);
         }

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using Xunit;
 
@@ -33,7 +32,7 @@ namespace DuplicateRSMTests
             Assert.Equal(new[] { "Source", "<invalid>", "Destination", "<invalid>" }, new CopyRSM.CopyRSM("no-such-host", source).showPools());
 
             CopyRSM.CopyRSM copy = new CopyRSM.CopyRSM(source, new Catalog("unread-dst").Write());
-            File.Delete(Path.Combine(Environment.GetEnvironmentVariable("NTMS_HOSTS"), "unread-dst"));
+            File.Delete(Catalog.PathOf("unread-dst"));
             Assert.Equal(expected, copy.showPools());
         }
 
