@@ -352,15 +352,15 @@ namespace CopyRSM
             }
 
             // get dest partition ids for comparison to source
-            Dictionary<Guid, PartitionInfo> destLogMedia = new Dictionary<Guid, PartitionInfo>();
-            foreach (PhysicalMediumInfo mediaLogMediaDest in destMediaInfo)
+            Dictionary<Guid, PartitionInfo> destPartitions = new Dictionary<Guid, PartitionInfo>();
+            foreach (PhysicalMediumInfo mediaDest in destMediaInfo)
             {
                 PartitionInfo[] destMediaPartition;
-                rcDestination = m_dest.GetPartitionInformation(mediaLogMediaDest.ObjectGuid, out destMediaPartition);
+                rcDestination = m_dest.GetPartitionInformation(mediaDest.ObjectGuid, out destMediaPartition);
                 if (rcDestination != RsmApi.NO_ERROR)
                 {
                     m_lastError = rcDestination;
-                    m_lastErrorText = "Get dest partition info, pool = " + poolname + ", phys-medium-name = " + mediaLogMediaDest.Name + ", API = " + m_dest.LastErrorText;
+                    m_lastErrorText = "Get dest partition info, pool = " + poolname + ", phys-medium-name = " + mediaDest.Name + ", API = " + m_dest.LastErrorText;
                     status.Add(this.LastErrorText + ", rc = " + rcDestination.ToString() + ", skipped");
                     continue;
                 }
@@ -370,18 +370,18 @@ namespace CopyRSM
                 {
                     // rc here is still NO_ERROR, so these skips log rc = 0 and set LastError to 0.
                     m_lastError = rcDestination;
-                    m_lastErrorText = "Got too many partitions, pool = " + poolname + ", phys-medium-name = " + mediaLogMediaDest.Name;
+                    m_lastErrorText = "Got too many partitions, pool = " + poolname + ", phys-medium-name = " + mediaDest.Name;
                     status.Add(this.LastErrorText + ", rc = " + rcDestination.ToString() + ", skipped");
                     continue;
                 }
                 if (destMediaPartition.Length < 1)
                 {
                     m_lastError = rcDestination;
-                    m_lastErrorText = "No partition, pool = " + poolname + ", phys-medium-name = " + mediaLogMediaDest.Name;
+                    m_lastErrorText = "No partition, pool = " + poolname + ", phys-medium-name = " + mediaDest.Name;
                     status.Add(this.LastErrorText + ", rc = " + rcDestination.ToString() + ", skipped");
                     continue;
                 }
-                destLogMedia.Add(mediaLogMediaDest.ObjectGuid, destMediaPartition[0]);
+                destPartitions.Add(mediaDest.ObjectGuid, destMediaPartition[0]);
             }
 
             foreach (PhysicalMediumInfo mediaSource in sourceMediaInfo)
@@ -413,7 +413,7 @@ namespace CopyRSM
 
                 Guid matchedMediaId = Guid.Empty;
                 // try to find the barcode in the other pool
-                foreach (PartitionInfo partitionInfoDest in destLogMedia.Values)
+                foreach (PartitionInfo partitionInfoDest in destPartitions.Values)
                 {
 
                     // Labels match only when the lengths are equal and every byte agrees; the loop
@@ -428,7 +428,7 @@ namespace CopyRSM
 
                         if (match)
                         {
-                            // PhysicalMedia of the partition is the key used in destLogMedia, so
+                            // PhysicalMedia of the partition is the key used in destPartitions, so
                             // the lookups below use it.
                             matchedMediaId = partitionInfoDest.PhysicalMedia;
                             break;
@@ -440,20 +440,20 @@ namespace CopyRSM
                 // Both in source and destination but state isn't the same - close media in destination
                 // Typical case - medium was open and now it is closed so close it in the destination
                 if (matchedMediaId != Guid.Empty
-                    && srcMediaPartition[0].State != destLogMedia[matchedMediaId].State
+                    && srcMediaPartition[0].State != destPartitions[matchedMediaId].State
                     && srcMediaPartition[0].State == (int)NtmsPartitionState.NTMS_PARTSTATE_FULL
-                    && destLogMedia[matchedMediaId].State == (int)NtmsPartitionState.NTMS_PARTSTATE_NON_PART
+                    && destPartitions[matchedMediaId].State == (int)NtmsPartitionState.NTMS_PARTSTATE_NON_PART
                     )
                 {
                     // Completion is set on the logical medium of the partition, not on the
                     // physical medium.
-                    Guid mediaId = destLogMedia[matchedMediaId].LogicalMedia;
+                    Guid mediaId = destPartitions[matchedMediaId].LogicalMedia;
                     rcDestination = m_dest.SetNtmsMediaComplete(ref mediaId);
                     if (rcDestination == RsmApi.ERROR_SUCCESS)
-                        text = text + destLogMedia[matchedMediaId].Name + " completed";
+                        text = text + destPartitions[matchedMediaId].Name + " completed";
                     else
                     {
-                        text = text + destLogMedia[matchedMediaId].Name + " failed to complete at target";
+                        text = text + destPartitions[matchedMediaId].Name + " failed to complete at target";
                         if (LogVerbose)
                             text = text + ", WinError = " + rcDestination.ToString();
                     }
@@ -465,7 +465,7 @@ namespace CopyRSM
                 // Both in source and destination and statess match so we're done
                 if (matchedMediaId != Guid.Empty && !LogQuiet)
                 {
-                    text = text + destLogMedia[matchedMediaId].Name + " found in target";
+                    text = text + destPartitions[matchedMediaId].Name + " found in target";
                     status.Add(text);
                     continue;
                 }

@@ -315,7 +315,7 @@ namespace NtmsApi
             for (int i = 0; i < objectIds.Length; ++i)
             {
                 info[i] = new PhysicalMediumInfo();
-                rc = GetPyshicalMediumInformation(objectIds[i], ref info[i]);
+                rc = GetPhysicalMediumInformation(objectIds[i], ref info[i]);
                 if (rc != RsmApi.NO_ERROR)
                     return rc;
             }
@@ -361,7 +361,7 @@ namespace NtmsApi
             return rc;
         }
 
-        public int GetPyshicalMediumInformation(Guid objectId, ref PhysicalMediumInfo info)
+        public int GetPhysicalMediumInformation(Guid objectId, ref PhysicalMediumInfo info)
         {
             int rc = RsmApi.NO_ERROR;
             info.Common.Size = 1408;
