@@ -119,15 +119,9 @@ namespace CopyRSM
 
         private string[] outputPoolInfo(RsmApi rsm)
         {
-
-            Guid container = Guid.Empty;
             // This listing starts its paths with a leading space, while the copy starts them at a
             // bare backslash.
-            string parentPath = " \\";
-            List<string> results = new List<string>();
-            results.AddRange(outputPoolInfo(rsm, container, parentPath));
-
-            return results.ToArray();
+            return outputPoolInfo(rsm, Guid.Empty, " \\");
         }
 
         /// <summary>
@@ -163,8 +157,7 @@ namespace CopyRSM
             if (!IsInitialized)
                 return new string[] { LastErrorText };
             
-            Guid container = Guid.Empty;
-            return copyMediaPools("\\", container, "\\", container);
+            return copyMediaPools("\\", Guid.Empty, "\\", Guid.Empty);
         }
 
         /// <summary>
@@ -229,7 +222,6 @@ namespace CopyRSM
                 //      2a - No sub-pool or media in source
                 //      2b - A destination pool and media in source
                 bool createPoolAndMedia = false;
-                string srcPoolName = sourcePoolInfo.Name;
                 // Major Case #1 - no dest pool
                 if (destinationPoolInfo.Type == 0)
                 {
@@ -280,7 +272,7 @@ namespace CopyRSM
                     }
                 }
 
-                string newPoolPath = Path.Combine(destPath, srcPoolName);
+                string newPoolPath = Path.Combine(destPath, sourcePoolInfo.Name);
                 if (createPoolAndMedia)
                 {
                     status.Add(newPoolPath);

@@ -324,50 +324,40 @@ namespace NtmsApi
 
         public int GetLogicalMediumInformation(Guid objectId, ref LogicalMediumInfo info)
         {
-            int rc = RsmApi.NO_ERROR;
             // The common header must carry the structure size and object type before the query;
             // the same 1408 size is written for every info type in this class.
             info.Common.Size = 1408;
             info.Common.Type = (int)NtmsObjectType.NTMS_LOGICAL_MEDIA;
-            rc = GetNtmsObjectInformation(m_sessionHandle, ref objectId, ref info);
-            return rc;
+            return GetNtmsObjectInformation(m_sessionHandle, ref objectId, ref info);
 
         }
 
         public int GetMediaPoolInformation(Guid objectId, ref MediaPoolInfo info)
         {
-            int rc = RsmApi.NO_ERROR;
             info.Common.Size = 1408;
             info.Common.Type = (int)NtmsObjectType.NTMS_MEDIA_POOL;
-            rc = GetNtmsObjectInformation(m_sessionHandle, ref objectId, ref info);
-            return rc;
+            return GetNtmsObjectInformation(m_sessionHandle, ref objectId, ref info);
         }
 
         public int GetMediaTypeInformation(Guid objectId, ref MediaTypeInfo info)
         {
-            int rc = RsmApi.NO_ERROR;
             info.Common.Size = 1408;
             info.Common.Type = (int)NtmsObjectType.NTMS_MEDIA_TYPE;
-            rc = GetNtmsObjectInformation(m_sessionHandle, ref objectId, ref info);
-            return rc;
+            return GetNtmsObjectInformation(m_sessionHandle, ref objectId, ref info);
         }
 
         public int GetPartitionInformation(Guid objectId, ref PartitionInfo info)
         {
-            int rc = RsmApi.NO_ERROR;
             info.Common.Size = 1408;
             info.Common.Type = (int)NtmsObjectType.NTMS_PARTITION;
-            rc = GetNtmsObjectInformation(m_sessionHandle, ref objectId, ref info);
-            return rc;
+            return GetNtmsObjectInformation(m_sessionHandle, ref objectId, ref info);
         }
 
         public int GetPhysicalMediumInformation(Guid objectId, ref PhysicalMediumInfo info)
         {
-            int rc = RsmApi.NO_ERROR;
             info.Common.Size = 1408;
             info.Common.Type = (int)NtmsObjectType.NTMS_PHYSICAL_MEDIA;
-            rc = GetNtmsObjectInformation(m_sessionHandle, ref objectId, ref info);
-            return rc;
+            return GetNtmsObjectInformation(m_sessionHandle, ref objectId, ref info);
         }
 
         /// <summary>
@@ -375,10 +365,8 @@ namespace NtmsApi
         /// </summary>
         public int CreateNtmsMediaPool(string poolName, Guid mediaType, NtmsCreateOptions action, out Guid poolId)
         {
-            IntPtr securityAttributes = IntPtr.Zero;
             poolId = new Guid();
-            int rc = NtmsApi.RsmApi.CreateNtmsMediaPool(m_sessionHandle, poolName, ref mediaType, (int)action, securityAttributes, ref poolId);
-            return rc;
+            return NtmsApi.RsmApi.CreateNtmsMediaPool(m_sessionHandle, poolName, ref mediaType, (int)action, IntPtr.Zero, ref poolId);
         }
 
         /// <summary>
@@ -387,14 +375,12 @@ namespace NtmsApi
         /// </summary>
         public int CreateNtmsMedia(ref PhysicalMediumInfo physicalMediumInfo, ref PartitionInfo partitionInfo, NtmsCreateNtmsMediaOptions options)
         {
-            int rc = NtmsApi.RsmApi.CreateNtmsMedia(m_sessionHandle, ref physicalMediumInfo, ref partitionInfo, (int)options);
-            return rc;
+            return NtmsApi.RsmApi.CreateNtmsMedia(m_sessionHandle, ref physicalMediumInfo, ref partitionInfo, (int)options);
         }
 
         public int SetNtmsMediaComplete(ref Guid lpMediaId)
         {
-            int rc = NtmsApi.RsmApi.SetNtmsMediaComplete(m_sessionHandle, ref lpMediaId);
-            return rc;
+            return NtmsApi.RsmApi.SetNtmsMediaComplete(m_sessionHandle, ref lpMediaId);
         }
 
     }
